@@ -21,11 +21,12 @@ public class CountryLookupAppService :
     private ISubdivisionRepository _subdivisionRepository;
     private IDistrictRepository _districtRepository;
     private ISubdistrictRepository _subdistrictRepository;
-    public CountryLookupAppService(ICountryRepository countryRepository, ISubdivisionRepository subdivisionRepository, IDistrictRepository districtRepository)
+    public CountryLookupAppService(ICountryRepository countryRepository, ISubdivisionRepository subdivisionRepository, IDistrictRepository districtRepository, ISubdistrictRepository subdistrictRepository)
     {
         _countryRepository = countryRepository;
         _subdivisionRepository = subdivisionRepository;
         _districtRepository = districtRepository;
+        _subdistrictRepository = subdistrictRepository;
     }
     /// <summary>
     /// The total is counted with the same filter text as the page query, so TotalCount covers every

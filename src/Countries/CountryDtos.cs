@@ -1,0 +1,126 @@
+using System;
+using Ixtetor.Galralin.Application.Dtos;
+
+namespace Ixtetor.Galralin.CountryData.Countries;
+
+public interface ICountriesAppService
+{
+}
+
+public class CountryDto
+{
+    public Guid Id { get; set; }
+
+    public int NumericCode { get; set; }
+
+    public string Code { get; set; } = null!;
+
+    public string Name { get; set; } = null!;
+
+    public string? Iso2Code { get; set; }
+
+    public string? FipsCode { get; set; }
+
+    public string? CurrencyCode { get; set; }
+
+    public string? PhoneCode { get; set; }
+
+    public string ConcurrencyStamp { get; set; } = null!;
+}
+
+public class CountryCreateDto
+{
+    public int NumericCode { get; set; }
+
+    public string Code { get; set; } = null!;
+
+    public string Name { get; set; } = null!;
+
+    public string? Iso2Code { get; set; }
+
+    public string? FipsCode { get; set; }
+
+    public string? CurrencyCode { get; set; }
+
+    public string? PhoneCode { get; set; }
+}
+
+public class CountryUpdateDto
+{
+    public int NumericCode { get; set; }
+
+    public string Code { get; set; } = null!;
+
+    public string Name { get; set; } = null!;
+
+    public string? Iso2Code { get; set; }
+
+    public string? FipsCode { get; set; }
+
+    public string? CurrencyCode { get; set; }
+
+    public string? PhoneCode { get; set; }
+
+    public string? ConcurrencyStamp { get; set; }
+}
+
+public class GetCountriesInput : PagedAndSortedResultRequestDto
+{
+    public string? FilterText { get; set; }
+
+    public int? NumericCodeMin { get; set; }
+
+    public int? NumericCodeMax { get; set; }
+
+    public string? Code { get; set; }
+
+    public string? Name { get; set; }
+
+    public string? Iso2Code { get; set; }
+
+    public string? FipsCode { get; set; }
+
+    public string? CurrencyCode { get; set; }
+
+    public string? PhoneCode { get; set; }
+}
+
+public class CountryExcelDownloadDto
+{
+    public string DownloadToken { get; set; } = null!;
+
+    public string? FilterText { get; set; }
+
+    public int? NumericCodeMin { get; set; }
+
+    public int? NumericCodeMax { get; set; }
+
+    public string? Code { get; set; }
+
+    public string? Name { get; set; }
+
+    public string? Iso2Code { get; set; }
+
+    public string? FipsCode { get; set; }
+
+    public string? CurrencyCode { get; set; }
+
+    public string? PhoneCode { get; set; }
+}
+
+public class CountryExcelDto
+{
+    public int NumericCode { get; set; }
+
+    public string Code { get; set; } = null!;
+
+    public string Name { get; set; } = null!;
+
+    public string? Iso2Code { get; set; }
+
+    public string? FipsCode { get; set; }
+
+    public string? CurrencyCode { get; set; }
+
+    public string? PhoneCode { get; set; }
+}

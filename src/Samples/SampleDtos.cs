@@ -1,0 +1,10 @@
+namespace Ixtetor.Galralin.CountryData.Samples;
+
+public interface ISampleAppService
+{
+}
+
+public class SampleDto
+{
+    public int Value { get; set; }
+}

@@ -1,0 +1,30 @@
+// Stand-in for the maker's Galralin framework (not served by any registry): a file that a service
+// returns; the web part sends it as a download.
+using System.IO;
+
+namespace Ixtetor.Galralin.Content;
+
+public interface IRemoteStreamContent
+{
+    Stream Stream { get; }
+
+    string? FileName { get; }
+
+    string ContentType { get; }
+}
+
+public class RemoteStreamContent : IRemoteStreamContent
+{
+    public RemoteStreamContent(Stream stream, string? fileName, string contentType)
+    {
+        Stream = stream;
+        FileName = fileName;
+        ContentType = contentType;
+    }
+
+    public Stream Stream { get; }
+
+    public string? FileName { get; }
+
+    public string ContentType { get; }
+}
