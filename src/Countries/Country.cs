@@ -50,12 +50,12 @@ public class EfCoreCountryRepository : EfCoreRepository<Country, Guid>, ICountry
         return await DbContext.Set<Country>().FirstOrDefaultAsync(e => e.Code == code) ?? throw new EntityNotFoundException(typeof(Country), code);
     }
 
-    public async Task<long> GetCountAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, string? iso2Code = null, string? fipsCode = null, string? currencyCode = null, string? phoneCode = null)
+    public async Task<long> GetCountAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, string? iso2Code, string? fipsCode, string? currencyCode, string? phoneCode)
     {
         return await ApplyFilter(DbContext.Set<Country>(), filterText, numericCodeMin, numericCodeMax, code, name, iso2Code, fipsCode, currencyCode, phoneCode).LongCountAsync();
     }
 
-    public async Task<List<Country>> GetListAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, string? iso2Code = null, string? fipsCode = null, string? currencyCode = null, string? phoneCode = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0)
+    public async Task<List<Country>> GetListAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, string? iso2Code, string? fipsCode, string? currencyCode, string? phoneCode, string? sorting, int maxResultCount, int skipCount)
     {
         return await ApplyFilter(DbContext.Set<Country>(), filterText, numericCodeMin, numericCodeMax, code, name, iso2Code, fipsCode, currencyCode, phoneCode)
             .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(Country.Name) : sorting)

@@ -7,23 +7,9 @@ public interface ICountriesAppService
 {
 }
 
-public class CountryDto
+public class CountryDto : CountryCreateDto
 {
     public Guid Id { get; set; }
-
-    public int NumericCode { get; set; }
-
-    public string Code { get; set; } = null!;
-
-    public string Name { get; set; } = null!;
-
-    public string? Iso2Code { get; set; }
-
-    public string? FipsCode { get; set; }
-
-    public string? CurrencyCode { get; set; }
-
-    public string? PhoneCode { get; set; }
 
     public string ConcurrencyStamp { get; set; } = null!;
 }
@@ -45,22 +31,8 @@ public class CountryCreateDto
     public string? PhoneCode { get; set; }
 }
 
-public class CountryUpdateDto
+public class CountryUpdateDto : CountryCreateDto
 {
-    public int NumericCode { get; set; }
-
-    public string Code { get; set; } = null!;
-
-    public string Name { get; set; } = null!;
-
-    public string? Iso2Code { get; set; }
-
-    public string? FipsCode { get; set; }
-
-    public string? CurrencyCode { get; set; }
-
-    public string? PhoneCode { get; set; }
-
     public string? ConcurrencyStamp { get; set; }
 }
 
@@ -108,19 +80,9 @@ public class CountryExcelDownloadDto
     public string? PhoneCode { get; set; }
 }
 
-public class CountryExcelDto
+/// <summary>
+/// The sheet's columns: the values that a country is created with.
+/// </summary>
+public class CountryExcelDto : CountryCreateDto
 {
-    public int NumericCode { get; set; }
-
-    public string Code { get; set; } = null!;
-
-    public string Name { get; set; } = null!;
-
-    public string? Iso2Code { get; set; }
-
-    public string? FipsCode { get; set; }
-
-    public string? CurrencyCode { get; set; }
-
-    public string? PhoneCode { get; set; }
 }

@@ -62,12 +62,12 @@ public class EfCoreDistrictRepository : EfCoreRepository<District, Guid>, IDistr
         return new DistrictWithNavigationProperties { District = district, Subdivision = await DbContext.Set<Subdivision>().FindAsync(district.SubdivisionId) };
     }
 
-    public async Task<long> GetCountAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? subdivisionId = null)
+    public async Task<long> GetCountAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? subdivisionId)
     {
         return await ApplyFilter(DbContext.Set<District>(), filterText, numericCodeMin, numericCodeMax, code, name, subdivisionId).LongCountAsync();
     }
 
-    public async Task<List<District>> GetListAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? subdivisionId = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0)
+    public async Task<List<District>> GetListAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? subdivisionId, string? sorting, int maxResultCount, int skipCount)
     {
         return await ApplyFilter(DbContext.Set<District>(), filterText, numericCodeMin, numericCodeMax, code, name, subdivisionId)
             .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(District.Name) : sorting)
@@ -78,7 +78,7 @@ public class EfCoreDistrictRepository : EfCoreRepository<District, Guid>, IDistr
     /// <summary>
     /// Filters, sorts and pages as GetListAsync does, then carries each row's subdivision.
     /// </summary>
-    public async Task<List<DistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? subdivisionId = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0)
+    public async Task<List<DistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? subdivisionId, string? sorting, int maxResultCount, int skipCount)
     {
         var districts = await GetListAsync(filterText, numericCodeMin, numericCodeMax, code, name, subdivisionId, sorting, maxResultCount, skipCount);
         var subdivisionIds = districts.Select(e => e.SubdivisionId).Distinct().ToList();

@@ -8,17 +8,9 @@ public interface IDistrictsAppService
 {
 }
 
-public class DistrictDto
+public class DistrictDto : DistrictCreateDto
 {
     public Guid Id { get; set; }
-
-    public Guid SubdivisionId { get; set; }
-
-    public int NumericCode { get; set; }
-
-    public string Code { get; set; } = null!;
-
-    public string Name { get; set; } = null!;
 
     public string ConcurrencyStamp { get; set; } = null!;
 }
@@ -41,16 +33,8 @@ public class DistrictCreateDto
     public string Name { get; set; } = null!;
 }
 
-public class DistrictUpdateDto
+public class DistrictUpdateDto : DistrictCreateDto
 {
-    public Guid SubdivisionId { get; set; }
-
-    public int NumericCode { get; set; }
-
-    public string Code { get; set; } = null!;
-
-    public string Name { get; set; } = null!;
-
     public string? ConcurrencyStamp { get; set; }
 }
 

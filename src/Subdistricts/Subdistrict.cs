@@ -62,12 +62,12 @@ public class EfCoreSubdistrictRepository : EfCoreRepository<Subdistrict, Guid>, 
         return new SubdistrictWithNavigationProperties { Subdistrict = subdistrict, District = await DbContext.Set<District>().FindAsync(subdistrict.DistrictId) };
     }
 
-    public async Task<long> GetCountAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? districtId = null)
+    public async Task<long> GetCountAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? districtId)
     {
         return await ApplyFilter(DbContext.Set<Subdistrict>(), filterText, numericCodeMin, numericCodeMax, code, name, districtId).LongCountAsync();
     }
 
-    public async Task<List<Subdistrict>> GetListAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? districtId = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0)
+    public async Task<List<Subdistrict>> GetListAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? districtId, string? sorting, int maxResultCount, int skipCount)
     {
         return await ApplyFilter(DbContext.Set<Subdistrict>(), filterText, numericCodeMin, numericCodeMax, code, name, districtId)
             .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(Subdistrict.Name) : sorting)
@@ -78,7 +78,7 @@ public class EfCoreSubdistrictRepository : EfCoreRepository<Subdistrict, Guid>, 
     /// <summary>
     /// Filters, sorts and pages as GetListAsync does, then carries each row's district.
     /// </summary>
-    public async Task<List<SubdistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? districtId = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0)
+    public async Task<List<SubdistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? districtId, string? sorting, int maxResultCount, int skipCount)
     {
         var subdistricts = await GetListAsync(filterText, numericCodeMin, numericCodeMax, code, name, districtId, sorting, maxResultCount, skipCount);
         var districtIds = subdistricts.Select(e => e.DistrictId).Distinct().ToList();

@@ -8,17 +8,9 @@ public interface ISubdistrictsAppService
 {
 }
 
-public class SubdistrictDto
+public class SubdistrictDto : SubdistrictCreateDto
 {
     public Guid Id { get; set; }
-
-    public Guid DistrictId { get; set; }
-
-    public int NumericCode { get; set; }
-
-    public string Code { get; set; } = null!;
-
-    public string Name { get; set; } = null!;
 
     public string ConcurrencyStamp { get; set; } = null!;
 }
@@ -41,16 +33,8 @@ public class SubdistrictCreateDto
     public string Name { get; set; } = null!;
 }
 
-public class SubdistrictUpdateDto
+public class SubdistrictUpdateDto : SubdistrictCreateDto
 {
-    public Guid DistrictId { get; set; }
-
-    public int NumericCode { get; set; }
-
-    public string Code { get; set; } = null!;
-
-    public string Name { get; set; } = null!;
-
     public string? ConcurrencyStamp { get; set; }
 }
 

@@ -51,12 +51,12 @@ public class EfCoreSubdivisionRepository : EfCoreRepository<Subdivision, Guid>, 
         return await DbContext.Set<Subdivision>().FirstOrDefaultAsync(e => e.Code == code) ?? throw new EntityNotFoundException(typeof(Subdivision), code);
     }
 
-    public async Task<long> GetCountAsync(string? filterText = null, Guid? countryId = null)
+    public async Task<long> GetCountAsync(string? filterText, Guid? countryId)
     {
         return await ApplyFilter(DbContext.Set<Subdivision>(), filterText, countryId).LongCountAsync();
     }
 
-    public async Task<List<Subdivision>> GetListAsync(string? filterText = null, Guid? countryId = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0)
+    public async Task<List<Subdivision>> GetListAsync(string? filterText, Guid? countryId, string? sorting, int maxResultCount, int skipCount)
     {
         return await ApplyFilter(DbContext.Set<Subdivision>(), filterText, countryId)
             .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(Subdivision.Name) : sorting)
