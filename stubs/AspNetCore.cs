@@ -1,7 +1,6 @@
 // Stand-in for the maker's Galralin framework (not served by any registry): its web part. It makes
 // the application services HTTP endpoints by one convention, turns the framework's exceptions into
 // status codes, sends IRemoteStreamContent as a download, and stands in for the sign-in service.
-using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Security.Claims;
@@ -30,10 +29,6 @@ namespace Ixtetor.Galralin.AspNetCore;
 
 public static class GalralinWebServiceCollectionExtensions
 {
-    /// <summary>
-    /// Registers the application services as controllers, and the sign-in stand-in with one
-    /// policy per permission name.
-    /// </summary>
     public static IServiceCollection AddGalralinWeb(this IServiceCollection services)
     {
         services.AddControllers(options =>
@@ -51,9 +46,8 @@ public static class GalralinWebServiceCollectionExtensions
 }
 
 /// <summary>
-/// Route api/{service}/{method}[/{id}] in kebab-case, with the service's name less AppService and
-/// the method's less Async; GET for Get*, PUT for Update*, DELETE for Delete*, else POST. A complex
-/// parameter binds from the JSON body for POST and PUT and from the query string otherwise.
+/// Route api/{service}/{method}[/{id}], verb by the method's name, and a complex parameter from the
+/// JSON body for POST and PUT, else from the query string.
 /// </summary>
 public class ApplicationServiceConvention : IApplicationModelConvention
 {
@@ -131,8 +125,8 @@ public class RemoteStreamContentResultFilter : IResultFilter
 }
 
 /// <summary>
-/// Stand-in for the sign-in service: "Authorization: Bearer &lt;user&gt;" signs in a user that
-/// configuration lists under Users, with the permissions listed for it. Anything else is anonymous.
+/// Stand-in for the sign-in service: "Bearer {user}" signs in a user listed under Users in the
+/// configuration, with its permissions. Anything else is anonymous.
 /// </summary>
 public class StandInAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
 {

@@ -13,18 +13,4 @@ public interface IRemoteStreamContent
     string ContentType { get; }
 }
 
-public class RemoteStreamContent : IRemoteStreamContent
-{
-    public RemoteStreamContent(Stream stream, string? fileName, string contentType)
-    {
-        Stream = stream;
-        FileName = fileName;
-        ContentType = contentType;
-    }
-
-    public Stream Stream { get; }
-
-    public string? FileName { get; }
-
-    public string ContentType { get; }
-}
+public record RemoteStreamContent(Stream Stream, string? FileName, string ContentType) : IRemoteStreamContent;

@@ -1,6 +1,5 @@
 // Stand-in for the maker's Galralin framework (not served by any registry): the generic repository
 // with its EF Core implementation, and the queryable helpers that the services use.
-using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;

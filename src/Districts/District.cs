@@ -1,16 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Dynamic.Core;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Ixtetor.Galralin.CountryData.Subdivisions;
-using Ixtetor.Galralin.Domain.Entities;
+using Ixtetor.Galralin.CountryData.Shared;
 using Ixtetor.Galralin.Domain.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 namespace Ixtetor.Galralin.CountryData.Districts;
 
-public class District
+public class District : ICodedEntity
 {
     public Guid Id { get; set; }
 
@@ -45,56 +44,17 @@ public interface IDistrictRepository : IRepository<District, Guid>
     Task<List<DistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? subdivisionId = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0);
 }
 
-public class EfCoreDistrictRepository : EfCoreRepository<District, Guid>, IDistrictRepository
+public class EfCoreDistrictRepository : EfCoreCodedRepository<District, Subdivision, DistrictWithNavigationProperties>, IDistrictRepository
 {
     public EfCoreDistrictRepository(CountryDataDbContext dbContext) : base(dbContext)
     {
     }
 
-    public async Task<District> GetAsync(string code)
-    {
-        return await DbContext.Set<District>().FirstOrDefaultAsync(e => e.Code == code) ?? throw new EntityNotFoundException(typeof(District), code);
-    }
+    protected override Expression<Func<District, Guid>> ParentId => e => e.SubdivisionId;
 
-    public async Task<DistrictWithNavigationProperties> GetWithNavigationPropertiesAsync(Guid id)
+    protected override DistrictWithNavigationProperties WithNavigationProperties(District district, Subdivision? subdivision)
     {
-        var district = await GetAsync(id);
-        return new DistrictWithNavigationProperties { District = district, Subdivision = await DbContext.Set<Subdivision>().FindAsync(district.SubdivisionId) };
-    }
-
-    public async Task<long> GetCountAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? subdivisionId)
-    {
-        return await ApplyFilter(DbContext.Set<District>(), filterText, numericCodeMin, numericCodeMax, code, name, subdivisionId).LongCountAsync();
-    }
-
-    public async Task<List<District>> GetListAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? subdivisionId, string? sorting, int maxResultCount, int skipCount)
-    {
-        return await ApplyFilter(DbContext.Set<District>(), filterText, numericCodeMin, numericCodeMax, code, name, subdivisionId)
-            .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(District.Name) : sorting)
-            .PageBy(skipCount, maxResultCount)
-            .ToListAsync();
-    }
-
-    /// <summary>
-    /// Filters, sorts and pages as GetListAsync does, then carries each row's subdivision.
-    /// </summary>
-    public async Task<List<DistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? subdivisionId, string? sorting, int maxResultCount, int skipCount)
-    {
-        var districts = await GetListAsync(filterText, numericCodeMin, numericCodeMax, code, name, subdivisionId, sorting, maxResultCount, skipCount);
-        var subdivisionIds = districts.Select(e => e.SubdivisionId).Distinct().ToList();
-        var subdivisions = await DbContext.Set<Subdivision>().Where(e => subdivisionIds.Contains(e.Id)).ToDictionaryAsync(e => e.Id);
-        return districts.Select(e => new DistrictWithNavigationProperties { District = e, Subdivision = subdivisions.GetValueOrDefault(e.SubdivisionId) }).ToList();
-    }
-
-    protected virtual IQueryable<District> ApplyFilter(IQueryable<District> query, string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? subdivisionId)
-    {
-        return query
-            .WhereIf(!string.IsNullOrWhiteSpace(filterText), e => e.Code.Contains(filterText!) || e.Name.Contains(filterText!))
-            .WhereIf(numericCodeMin.HasValue, e => e.NumericCode >= numericCodeMin!.Value)
-            .WhereIf(numericCodeMax.HasValue, e => e.NumericCode <= numericCodeMax!.Value)
-            .WhereIf(!string.IsNullOrWhiteSpace(code), e => e.Code.Contains(code!))
-            .WhereIf(!string.IsNullOrWhiteSpace(name), e => e.Name.Contains(name!))
-            .WhereIf(subdivisionId.HasValue, e => e.SubdivisionId == subdivisionId);
+        return new DistrictWithNavigationProperties { District = district, Subdivision = subdivision };
     }
 }
 

@@ -1,16 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Dynamic.Core;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Ixtetor.Galralin.CountryData.Districts;
-using Ixtetor.Galralin.Domain.Entities;
+using Ixtetor.Galralin.CountryData.Shared;
 using Ixtetor.Galralin.Domain.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 namespace Ixtetor.Galralin.CountryData.Subdistricts;
 
-public class Subdistrict
+public class Subdistrict : ICodedEntity
 {
     public Guid Id { get; set; }
 
@@ -45,56 +44,17 @@ public interface ISubdistrictRepository : IRepository<Subdistrict, Guid>
     Task<List<SubdistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText = null, int? numericCodeMin = null, int? numericCodeMax = null, string? code = null, string? name = null, Guid? districtId = null, string? sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0);
 }
 
-public class EfCoreSubdistrictRepository : EfCoreRepository<Subdistrict, Guid>, ISubdistrictRepository
+public class EfCoreSubdistrictRepository : EfCoreCodedRepository<Subdistrict, District, SubdistrictWithNavigationProperties>, ISubdistrictRepository
 {
     public EfCoreSubdistrictRepository(CountryDataDbContext dbContext) : base(dbContext)
     {
     }
 
-    public async Task<Subdistrict> GetAsync(string code)
-    {
-        return await DbContext.Set<Subdistrict>().FirstOrDefaultAsync(e => e.Code == code) ?? throw new EntityNotFoundException(typeof(Subdistrict), code);
-    }
+    protected override Expression<Func<Subdistrict, Guid>> ParentId => e => e.DistrictId;
 
-    public async Task<SubdistrictWithNavigationProperties> GetWithNavigationPropertiesAsync(Guid id)
+    protected override SubdistrictWithNavigationProperties WithNavigationProperties(Subdistrict subdistrict, District? district)
     {
-        var subdistrict = await GetAsync(id);
-        return new SubdistrictWithNavigationProperties { Subdistrict = subdistrict, District = await DbContext.Set<District>().FindAsync(subdistrict.DistrictId) };
-    }
-
-    public async Task<long> GetCountAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? districtId)
-    {
-        return await ApplyFilter(DbContext.Set<Subdistrict>(), filterText, numericCodeMin, numericCodeMax, code, name, districtId).LongCountAsync();
-    }
-
-    public async Task<List<Subdistrict>> GetListAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? districtId, string? sorting, int maxResultCount, int skipCount)
-    {
-        return await ApplyFilter(DbContext.Set<Subdistrict>(), filterText, numericCodeMin, numericCodeMax, code, name, districtId)
-            .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(Subdistrict.Name) : sorting)
-            .PageBy(skipCount, maxResultCount)
-            .ToListAsync();
-    }
-
-    /// <summary>
-    /// Filters, sorts and pages as GetListAsync does, then carries each row's district.
-    /// </summary>
-    public async Task<List<SubdistrictWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? districtId, string? sorting, int maxResultCount, int skipCount)
-    {
-        var subdistricts = await GetListAsync(filterText, numericCodeMin, numericCodeMax, code, name, districtId, sorting, maxResultCount, skipCount);
-        var districtIds = subdistricts.Select(e => e.DistrictId).Distinct().ToList();
-        var districts = await DbContext.Set<District>().Where(e => districtIds.Contains(e.Id)).ToDictionaryAsync(e => e.Id);
-        return subdistricts.Select(e => new SubdistrictWithNavigationProperties { Subdistrict = e, District = districts.GetValueOrDefault(e.DistrictId) }).ToList();
-    }
-
-    protected virtual IQueryable<Subdistrict> ApplyFilter(IQueryable<Subdistrict> query, string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? districtId)
-    {
-        return query
-            .WhereIf(!string.IsNullOrWhiteSpace(filterText), e => e.Code.Contains(filterText!) || e.Name.Contains(filterText!))
-            .WhereIf(numericCodeMin.HasValue, e => e.NumericCode >= numericCodeMin!.Value)
-            .WhereIf(numericCodeMax.HasValue, e => e.NumericCode <= numericCodeMax!.Value)
-            .WhereIf(!string.IsNullOrWhiteSpace(code), e => e.Code.Contains(code!))
-            .WhereIf(!string.IsNullOrWhiteSpace(name), e => e.Name.Contains(name!))
-            .WhereIf(districtId.HasValue, e => e.DistrictId == districtId);
+        return new SubdistrictWithNavigationProperties { Subdistrict = subdistrict, District = district };
     }
 }
 
