@@ -18,7 +18,6 @@ using Microsoft.AspNetCore.Mvc.ActionConstraints;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -81,7 +80,6 @@ public class ApplicationServiceConvention : IApplicationModelConvention
                 var selector = action.Selectors.Single();
                 selector.AttributeRouteModel = new AttributeRouteModel { Template = template };
                 selector.ActionConstraints.Add(new HttpMethodActionConstraint(new[] { verb }));
-                selector.EndpointMetadata.Add(new HttpMethodMetadata(new[] { verb }));
             }
         }
     }
