@@ -29,7 +29,12 @@ public abstract class EfCoreCodedRepository<TEntity, TParent, TWithNavigationPro
     {
     }
 
+    // Compiled once for each entity type.
+    private static Func<TEntity, Guid>? _parentIdOf;
+
     protected abstract Expression<Func<TEntity, Guid>> ParentId { get; }
+
+    protected Func<TEntity, Guid> ParentIdOf => _parentIdOf ??= ParentId.Compile();
 
     protected abstract TWithNavigationProperties WithNavigationProperties(TEntity entity, TParent? parent);
 
@@ -41,7 +46,7 @@ public abstract class EfCoreCodedRepository<TEntity, TParent, TWithNavigationPro
     public async Task<TWithNavigationProperties> GetWithNavigationPropertiesAsync(Guid id)
     {
         var entity = await GetAsync(id);
-        return WithNavigationProperties(entity, await DbContext.Set<TParent>().FindAsync(ParentId.Compile()(entity)));
+        return WithNavigationProperties(entity, await DbContext.Set<TParent>().FindAsync(ParentIdOf(entity)));
     }
 
     public async Task<long> GetCountAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? parentId)
@@ -63,14 +68,10 @@ public abstract class EfCoreCodedRepository<TEntity, TParent, TWithNavigationPro
     public async Task<List<TWithNavigationProperties>> GetListWithNavigationPropertiesAsync(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? parentId, string? sorting, int maxResultCount, int skipCount)
     {
         var entities = await GetListAsync(filterText, numericCodeMin, numericCodeMax, code, name, parentId, sorting, maxResultCount, skipCount);
-        var parentIdOf = ParentId.Compile();
-        var parents = new Dictionary<Guid, TParent?>();
-        foreach (var id in entities.Select(parentIdOf).Distinct())
-        {
-            parents[id] = await DbContext.Set<TParent>().FindAsync(id);
-        }
-
-        return entities.Select(e => WithNavigationProperties(e, parents[parentIdOf(e)])).ToList();
+        var parentIds = entities.Select(ParentIdOf).Distinct().ToList();
+        var parents = await DbContext.Set<TParent>().Where(p => parentIds.Contains(EF.Property<Guid>(p, "Id"))).ToListAsync();
+        var parentById = parents.ToDictionary(p => DbContext.Entry(p).Property<Guid>("Id").CurrentValue);
+        return entities.Select(e => WithNavigationProperties(e, parentById.GetValueOrDefault(ParentIdOf(e)))).ToList();
     }
 
     protected virtual IQueryable<TEntity> ApplyFilter(string? filterText, int? numericCodeMin, int? numericCodeMax, string? code, string? name, Guid? parentId)
