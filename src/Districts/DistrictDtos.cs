@@ -66,4 +66,6 @@ public class DistrictExcelDownloadDto
     public string? Code { get; set; }
 
     public string? Name { get; set; }
+
+    public Guid? SubdivisionId { get; set; }
 }

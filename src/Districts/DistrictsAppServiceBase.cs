@@ -147,9 +147,9 @@ public abstract class DistrictsAppServiceBase : ApplicationService
         {
             throw new GalralinAuthorizationException("Invalid download token: " + input.DownloadToken);
         }
-        // The export ignores the subdivision filter and the sorting, and it is not paged: take
+        // The export ignores the sorting, and it is not paged: take
         // int.MaxValue rows and skip 0.
-        var items = await _districtRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.NumericCodeMin, input.NumericCodeMax, input.Code, input.Name, null, null, int.MaxValue, 0);
+        var items = await _districtRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.NumericCodeMin, input.NumericCodeMax, input.Code, input.Name, input.SubdivisionId, null, int.MaxValue, 0);
 
         var memoryStream = new MemoryStream();
         await memoryStream.SaveAsAsync(items.Select(item => new

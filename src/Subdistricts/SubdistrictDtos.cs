@@ -66,4 +66,6 @@ public class SubdistrictExcelDownloadDto
     public string? Code { get; set; }
 
     public string? Name { get; set; }
+
+    public Guid? DistrictId { get; set; }
 }

@@ -135,9 +135,9 @@ public abstract class SubdistrictsAppServiceBase : ApplicationService
         {
             throw new GalralinAuthorizationException("Invalid download token: " + input.DownloadToken);
         }
-        // The export ignores the district filter and the sorting, and it is not paged: take
+        // The export ignores the sorting, and it is not paged: take
         // int.MaxValue rows and skip 0.
-        var items = await _subdistrictRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.NumericCodeMin, input.NumericCodeMax, input.Code, input.Name, null, null, int.MaxValue, 0);
+        var items = await _subdistrictRepository.GetListWithNavigationPropertiesAsync(input.FilterText, input.NumericCodeMin, input.NumericCodeMax, input.Code, input.Name, input.DistrictId, null, int.MaxValue, 0);
 
         var memoryStream = new MemoryStream();
         await memoryStream.SaveAsAsync(items.Select(item => new

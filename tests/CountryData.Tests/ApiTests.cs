@@ -98,21 +98,24 @@ public class ApiTests : IClassFixture<CountryDataFactory>
     {
         var parentId = await SubdivisionId("USA", "US-TX");
         var parentTitle = "Texas";
+        var otherParentId = await SubdivisionId("USA", "US-CA");
         if (service == "subdistricts")
         {
             var subdivisionId = await SubdivisionId("DEU", "DE-BY");
             parentId = Get(await Call("districts/create", new { subdivisionId, numericCode = 9162, code = "DE-M", name = parentTitle = "Munich" }), "id");
+            otherParentId = Get(await Call("districts/create", new { subdivisionId, code = "DE-N", name = "Nuremberg" }), "id");
         }
 
-        object Body(string name, string? stamp = null) => new Dictionary<string, object?>
+        object Body(string name, string? stamp = null, string? owner = null) => new Dictionary<string, object?>
         {
-            [parent + "Id"] = parentId, ["numericCode"] = name.Length, ["code"] = name, ["name"] = name, ["concurrencyStamp"] = stamp
+            [parent + "Id"] = owner ?? parentId, ["numericCode"] = name.Length, ["code"] = name, ["name"] = name, ["concurrencyStamp"] = stamp
         };
 
         var error = await Call($"{service}/create", new { code = "X", name = "X" }, status: 400);
         Assert.Equal($"The {parentName} field is required.", Get(error.GetProperty("error"), "message"));
         var created = await Call($"{service}/create", Body("North"));
         await Call($"{service}/create", Body("Southeast"));
+        await Call($"{service}/create", Body("Northwest", owner: otherParentId));
         var id = Get(created, "id");
 
         Assert.Equal(parentTitle, Get((await Call($"{service}/get-with-navigation-properties/{id}")).GetProperty(parent), "name"));
@@ -124,7 +127,7 @@ public class ApiTests : IClassFixture<CountryDataFactory>
 
         await Call($"{service}/update/{id}", Body("Northern", "stale"), status: 409);
         await Call($"{service}/update/{id}", Body("Northern", Get(created, "concurrencyStamp")));
-        var row = (await Sheet(service, "FilterText=orth")).Single();
+        var row = (await Sheet(service, $"FilterText=orth&{parent}Id={parentId}")).Single();
         Assert.Equal(new object[] { "Northern", parentTitle }, new[] { row["Name"], row[parentName + "Name"] });
         await Call($"{service}/delete/{id}");
         await Call($"{service}/get/{id}", status: 404);
