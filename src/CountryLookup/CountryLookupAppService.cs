@@ -37,11 +37,11 @@ public class CountryLookupAppService :
         var totalCount = await _countryRepository.GetCountAsync(input.FilterText).ConfigureAwait(false);
         var items = await _countryRepository.GetListAsync(
             input.FilterText, sorting: input.Sorting, maxResultCount: input.MaxResultCount, skipCount: input.SkipCount).ConfigureAwait(false);
-        var result = new PagedResultDto<CountryInfo>()
+        return new PagedResultDto<CountryInfo>()
         {
             TotalCount = totalCount,
             Items = MapToDtos<Country, CountryInfo>(items)
-        }; return result;
+        };
     }
     public virtual async Task<PagedResultDto<SubdivisionInfo>> GetSubdivisionsAsync(string country, GetItemsInput input)
     {
@@ -53,11 +53,11 @@ public class CountryLookupAppService :
         var totalCount = await _subdivisionRepository.GetCountAsync(input.FilterText, countryId: countryEntity.Id).ConfigureAwait(false);
         var items = await _subdivisionRepository.GetListAsync(input.FilterText,
             countryId: countryEntity.Id, sorting: input.Sorting, maxResultCount: input.MaxResultCount, skipCount: input.SkipCount).ConfigureAwait(false);
-        var result = new PagedResultDto<SubdivisionInfo>()
+        return new PagedResultDto<SubdivisionInfo>()
         {
             TotalCount = totalCount,
             Items = MapToDtos<Subdivision, SubdivisionInfo>(items)
-        }; return result;
+        };
     }
     /// <summary>
     /// Follows the same pattern one level down. The subdivision argument is resolved to an entity,
@@ -72,11 +72,11 @@ public class CountryLookupAppService :
             subdivisionId: subdivisionEntity.Id).ConfigureAwait(false);
         var items = await _districtRepository.GetListAsync(input.FilterText,
             subdivisionId: subdivisionEntity.Id, sorting: input.Sorting, maxResultCount: input.MaxResultCount, skipCount: input.SkipCount).ConfigureAwait(false);
-        var result = new PagedResultDto<DistrictInfo>()
+        return new PagedResultDto<DistrictInfo>()
         {
             TotalCount = totalCount,
             Items = MapToDtos<District, DistrictInfo>(items)
-        }; return result;
+        };
     }
     public virtual async Task<PagedResultDto<SubdistrictInfo>> GetSubdistrictsAsync(string district, GetItemsInput input)
     {
@@ -87,10 +87,10 @@ public class CountryLookupAppService :
             districtId: districtEntity.Id).ConfigureAwait(false);
         var items = await _subdistrictRepository.GetListAsync(input.FilterText,
             districtId: districtEntity.Id, sorting: input.Sorting, maxResultCount: input.MaxResultCount, skipCount: input.SkipCount).ConfigureAwait(false);
-        var result = new PagedResultDto<SubdistrictInfo>()
+        return new PagedResultDto<SubdistrictInfo>()
         {
             TotalCount = totalCount,
             Items = MapToDtos<Subdistrict, SubdistrictInfo>(items)
-        }; return result;
+        };
     }
 }
